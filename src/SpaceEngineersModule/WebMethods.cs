@@ -1,0 +1,8 @@
+using ModuleShared;
+
+namespace SpaceEngineersModule
+{
+    public class WebMethods : WebMethodsBase
+    {
+    }
+}
