@@ -70,6 +70,7 @@ namespace SpaceEngineersModule
                 case ApplicationState.Stopped:
                     break;
                 default:
+                    ApplicationProcess.StandardInput.WriteLine(message);
                     break;
             }
         }
@@ -80,7 +81,7 @@ namespace SpaceEngineersModule
         public event EventHandler<UserEventArgs> UserLeaves;
         public bool needsSaving;
 
-        [MessageHandler("User left(.+)")]
+        [MessageHandler("User left (.+)")]
         internal bool UserLeft(Match match)
         {
             Users.Remove(Users.FirstOrDefault(i => i.Name == match.Groups[1].Value));
