@@ -1,4 +1,5 @@
 using ModuleShared;
+using System.Net;
 using Xunit;
 
 // The tests share the process's working directory, which each one moves to its own folder.
@@ -10,13 +11,14 @@ namespace SpaceEngineersModule.Tests
     public class ModuleTests : IDisposable
     {
         readonly string home = Directory.GetCurrentDirectory();
+        readonly string folder = Directory.CreateTempSubdirectory().FullName;
         readonly RunningTasksManager tasks = new();
         readonly ModuleMain module;
         readonly SpaceEngineersApp app;
 
         public ModuleTests()
         {
-            Directory.SetCurrentDirectory(Directory.CreateTempSubdirectory().FullName);
+            Directory.SetCurrentDirectory(folder);
             module = NewModule(out app);
         }
 
@@ -28,6 +30,7 @@ namespace SpaceEngineersModule.Tests
                 WaitFor(() => app.State == ApplicationState.Stopped);
             }
             Directory.SetCurrentDirectory(home);
+            Directory.Delete(folder, true);
         }
 
         ModuleMain NewModule(out SpaceEngineersApp application)
@@ -57,6 +60,93 @@ namespace SpaceEngineersModule.Tests
             Assert.Contains(app.ConsoleEntries, entry => entry.Source == "SteamCMD" && entry.Contents.Contains("fully installed"));
             Assert.Contains("<MaxPlayers>4</MaxPlayers>", Cfg);
             Assert.Contains(Path.Combine("Content", "CustomWorlds", "Star System") + "</PremadeCheckpointPath>", Cfg);
+        }
+        [Fact]
+        public void PlayersJoinWithTheirSteamIdsAndLeave()
+        {
+            List<string> joined = [];
+            app.UserJoins += (s, e) => joined.Add(e.User.Name);
+            StartReady();
+            app.WriteLine("join Alice");
+            app.WriteLine("join Bob");
+            WaitFor(() => joined.Count == 2);
+            Assert.Equal(["Alice", "Bob"], joined);
+            Assert.All(app.Users, user => Assert.Matches("^[0-9]{17}$", user.Id));
+            Assert.NotEqual(app.Users[0].Id, app.Users[1].Id);
+            app.WriteLine("leave Alice");
+            WaitFor(() => app.Users.Count == 1);
+            Assert.Equal("Bob", app.Users[0].Name);
+            Assert.Equal(module.settings.SessionSettings.MaxPlayers, app.MaxUsers);
+        }
+
+        [Fact]
+        public void ConsoleLinesReachTheServerAndOnlyUnhandledOutputIsShown()
+        {
+            StartReady();
+            app.SendConsole("say hello");
+            WaitFor(() => app.ConsoleEntries.Any(entry => entry.Source == "Console" && entry.Contents == "say hello"));
+            Assert.DoesNotContain(app.ConsoleEntries, entry => entry.Contents.StartsWith("Game ready"));
+        }
+
+        [Fact]
+        public void StopAndKillEndTheServerAndRestartBringsItBack()
+        {
+            StartReady();
+            app.WriteLine("join Alice");
+            WaitFor(() => app.Users.Count == 1);
+            app.Kill();
+            WaitFor(() => app.State == ApplicationState.Stopped);
+            Assert.Empty(app.Users);
+
+            StartReady();
+            int firstServer = app.ApplicationProcess.Id;
+            app.Restart();
+            WaitFor(() => app.State == ApplicationState.Ready);
+            Assert.NotEqual(firstServer, app.ApplicationProcess.Id);
+
+            app.Stop();
+            WaitFor(() => app.State == ApplicationState.Stopped);
+            Assert.True(app.ApplicationProcess.HasExited);
+        }
+
+        [Fact]
+        public void UpdateInstallsThroughSteamCmd()
+        {
+            List<ApplicationState> states = [];
+            module.steamcmd.SteamCMDConsoleOutput += (s, e) => states.Add(app.State);
+            app.Update();
+            Assert.NotEmpty(states);
+            Assert.All(states, state => Assert.Equal(ApplicationState.Installing, state));
+            Assert.Equal(ApplicationState.Stopped, app.State);
+            Assert.True(app.IsGameServerInstalled());
+        }
+
+        [Fact]
+        public void UpdateThroughTorchSkipsSteamCmdAndStartFailsWithNothingInstalled()
+        {
+            // The Torch URL is public: its request goes to a closed port on this machine instead.
+            HttpClient.DefaultProxy = new WebProxy("http://127.0.0.1:9");
+            module.settings.SpaceEngineers.UseTorch = true;
+            bool steamCmdRan = false;
+            module.steamcmd.SteamCMDConsoleOutput += (s, e) => steamCmdRan = true;
+            Assert.Equal(ActionResult.FailureReason("Application not installed"), app.Start());
+            Assert.Equal(ApplicationState.Failed, app.State);
+            Assert.Contains(tasks.Tasks, task => task.Name == "Downloading Torch");
+            Assert.False(steamCmdRan);
+        }
+
+        [Fact]
+        public void MaxPlayersIsWrittenAtOnceWhenStoppedAndWhenTheServerExitsWhenRunning()
+        {
+            StartReady();
+            module.settings.SetSetting("SessionSettings", "MaxPlayers", "6");
+            Assert.Contains("<MaxPlayers>4</MaxPlayers>", Cfg);
+            app.Stop();
+            WaitFor(() => Cfg.Contains("<MaxPlayers>6</MaxPlayers>"));
+            Assert.Contains("\"MaxPlayers\":6", File.ReadAllText("SpaceEngineersConfig.json"));
+
+            NewModule(out _).settings.SetSetting("SessionSettings", "MaxPlayers", "7");
+            Assert.Contains("<MaxPlayers>7</MaxPlayers>", Cfg);
         }
     }
 }
