@@ -36,8 +36,11 @@ namespace ModuleShared
     // Keeps each store as a JSON file, named after its type, in the working directory.
     public class ConfigSerializer : IConfigSerializer
     {
-        public T Load<T>(string name, bool createIfMissing, object defaults) where T : SettingStore, new() =>
-            File.Exists(typeof(T).Name + ".json") ? JsonSerializer.Deserialize<T>(File.ReadAllText(typeof(T).Name + ".json")) : new T();
+        public T Load<T>(string name, bool createIfMissing, object defaults) where T : SettingStore, new()
+        {
+            string path = typeof(T).Name + ".json";
+            return File.Exists(path) ? JsonSerializer.Deserialize<T>(File.ReadAllText(path)) : new T();
+        }
 
         public void Save(SettingStore store) => File.WriteAllText(store.GetType().Name + ".json", JsonSerializer.Serialize(store, store.GetType()));
     }

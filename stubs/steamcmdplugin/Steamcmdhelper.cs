@@ -22,6 +22,7 @@ namespace steamcmdplugin
 
         public RunningTask UpdateAndInstallApplication(string name)
         {
+            RunningTask task = new($"Install {name}");
             string app = CurrentApp.AppID.ToString();
             string depot = Path.Combine(AppContext.BaseDirectory, "depots", app);
             Output($"Installing {name} (app {app})");
@@ -29,7 +30,7 @@ namespace steamcmdplugin
             {
                 Output($"Error! No depot for app {app}");
                 UpdateProgressChange?.Invoke(this, new(false, true));
-                return new($"Install {name}");
+                return task;
             }
 
             foreach (string file in Directory.GetFiles(depot, "*", SearchOption.AllDirectories))
@@ -41,7 +42,7 @@ namespace steamcmdplugin
             }
             Output($"Success! App '{app}' fully installed.");
             UpdateProgressChange?.Invoke(this, new(true, false));
-            return new($"Install {name}");
+            return task;
         }
 
         private void Output(string line) => SteamCMDConsoleOutput?.Invoke(this, new(line));
