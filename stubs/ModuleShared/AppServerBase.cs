@@ -31,8 +31,7 @@ namespace ModuleShared
         {
             foreach (MethodInfo method in GetType().GetMethods(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic))
             {
-                Match match = method.GetCustomAttribute<MessageHandlerAttribute>() is { } handler ? Regex.Match(line, handler.Pattern) : Match.Empty;
-                if (match.Success)
+                if (method.GetCustomAttribute<MessageHandlerAttribute>() is { } handler && Regex.Match(line, handler.Pattern) is { Success: true } match)
                 {
                     return (bool)method.Invoke(this, [match]);
                 }

@@ -35,10 +35,11 @@ namespace steamcmdplugin
 
             foreach (string file in Directory.GetFiles(depot, "*", SearchOption.AllDirectories))
             {
-                string target = Path.Combine(WorkingDirectory, app, Path.GetRelativePath(depot, file));
+                string relativePath = Path.GetRelativePath(depot, file);
+                string target = Path.Combine(WorkingDirectory, app, relativePath);
                 Directory.CreateDirectory(Path.GetDirectoryName(target));
                 File.Copy(file, target, true);
-                Output($"Copied {Path.GetRelativePath(depot, file)}");
+                Output($"Copied {relativePath}");
             }
             Output($"Success! App '{app}' fully installed.");
             UpdateProgressChange?.Invoke(this, new(true, false));
