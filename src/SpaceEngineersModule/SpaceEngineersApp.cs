@@ -150,10 +150,11 @@ namespace SpaceEngineersModule
             if (State != ApplicationState.Stopped)
             {
                 State = andRestart ? ApplicationState.Restarting : ApplicationState.Stopping;
+                Process process = ApplicationProcess;
                 Kill();
-                if (ApplicationProcess is not null)
+                if (process is not null)
                 {
-                    await ApplicationProcess.WaitForExitAsync();
+                    await process.WaitForExitAsync();
                 }
             }
         }

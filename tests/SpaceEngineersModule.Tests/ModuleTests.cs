@@ -95,8 +95,7 @@ namespace SpaceEngineersModule.Tests
             app.WriteLine("join Alice");
             WaitFor(() => app.Users.Count == 1);
             app.Kill();
-            WaitFor(() => app.State == ApplicationState.Stopped);
-            Assert.Empty(app.Users);
+            WaitFor(() => app.State == ApplicationState.Stopped && app.Users.Count == 0);
 
             StartReady();
             int firstServer = app.ApplicationProcess.Id;
