@@ -61,6 +61,7 @@ namespace SpaceEngineersModule.Tests
             Assert.Contains("<MaxPlayers>4</MaxPlayers>", Cfg);
             Assert.Contains(Path.Combine("Content", "CustomWorlds", "Star System") + "</PremadeCheckpointPath>", Cfg);
         }
+
         [Fact]
         public void PlayersJoinWithTheirSteamIdsAndLeave()
         {
