@@ -70,7 +70,10 @@ namespace SpaceEngineersModule
                 case ApplicationState.Stopped:
                     break;
                 default:
-                    ApplicationProcess.StandardInput.WriteLine(message);
+                    if (ApplicationProcess is { HasExited: false })
+                    {
+                        ApplicationProcess.StandardInput.WriteLine(message);
+                    }
                     break;
             }
         }
@@ -84,7 +87,11 @@ namespace SpaceEngineersModule
         [MessageHandler("User left (.+)")]
         internal bool UserLeft(Match match)
         {
-            Users.Remove(Users.FirstOrDefault(i => i.Name == match.Groups[1].Value));
+            SimpleUser user = Users.FirstOrDefault(i => i.Name == match.Groups[1].Value);
+            if (Users.Remove(user))
+            {
+                UserLeaves?.Invoke(this, new UserEventArgs(user));
+            }
             return true;
         }
 
@@ -151,10 +158,16 @@ namespace SpaceEngineersModule
             {
                 State = andRestart ? ApplicationState.Restarting : ApplicationState.Stopping;
                 Process process = ApplicationProcess;
+                bool running = process is { HasExited: false };
                 Kill();
-                if (process is not null)
+                if (running)
                 {
                     await process.WaitForExitAsync();
+                }
+                else
+                {
+                    // No server is running to raise Exited, as after a failed start.
+                    ApplicationProcess_Exited(this, EventArgs.Empty);
                 }
             }
         }
@@ -174,8 +187,9 @@ namespace SpaceEngineersModule
 
             if (module.settings.SpaceEngineers.UseTorch)
             {
-                UpdateTorch();
-                return RunningTask.Success;
+                RunningTask task = module.taskmgr.CreateTask("Downloading Torch");
+                UpdateTorch(task);
+                return task;
             }
             else
             {
@@ -183,16 +197,18 @@ namespace SpaceEngineersModule
             }
         }
 
-        private async void UpdateTorch()
+        private async void UpdateTorch(RunningTask task)
         {
-            RunningTask task = module.taskmgr.CreateTask("Downloading Torch");
             string targetPath = Path.Combine(WorkingDir, Path.GetFileName(TorchServerURL));
             if (!await Utilities.DownloadFileWithProgressAsync(TorchServerURL, targetPath, task))
             {
+                State = ApplicationState.Failed;
+                module.log.Warning($"Unable to download Torch from {TorchServerURL}");
                 return;
             }
 
             await Utilities.ExtractZipArchiveAsync(targetPath, WorkingDir);
+            State = ApplicationState.Stopped;
         }
 
         public bool IsGameServerInstalled()

@@ -65,8 +65,9 @@ namespace SpaceEngineersModule.Tests
         [Fact]
         public void PlayersJoinWithTheirSteamIdsAndLeave()
         {
-            List<string> joined = [];
+            List<string> joined = [], left = [];
             app.UserJoins += (s, e) => joined.Add(e.User.Name);
+            app.UserLeaves += (s, e) => left.Add(e.User.Name);
             StartReady();
             app.WriteLine("join Alice");
             app.WriteLine("join Bob");
@@ -75,7 +76,8 @@ namespace SpaceEngineersModule.Tests
             Assert.All(app.Users, user => Assert.Matches("^[0-9]{17}$", user.Id));
             Assert.NotEqual(app.Users[0].Id, app.Users[1].Id);
             app.WriteLine("leave Alice");
-            WaitFor(() => app.Users.Count == 1);
+            WaitFor(() => left.Count == 1);
+            Assert.Equal(["Alice"], left);
             Assert.Equal("Bob", app.Users[0].Name);
             Assert.Equal(module.settings.SessionSettings.MaxPlayers, app.MaxUsers);
         }
@@ -122,7 +124,7 @@ namespace SpaceEngineersModule.Tests
         }
 
         [Fact]
-        public void UpdateThroughTorchSkipsSteamCmdAndStartFailsWithNothingInstalled()
+        public void UpdateThroughTorchSkipsSteamCmdAndFailsWithoutTheDownloadAndAFailedStartStops()
         {
             // The Torch URL is public: its request goes to a closed port on this machine instead.
             HttpClient.DefaultProxy = new WebProxy("http://127.0.0.1:9");
@@ -131,7 +133,11 @@ namespace SpaceEngineersModule.Tests
             module.steamcmd.SteamCMDConsoleOutput += (s, e) => steamCmdRan = true;
             Assert.Equal(ActionResult.FailureReason("Application not installed"), app.Start());
             Assert.Equal(ApplicationState.Failed, app.State);
-            Assert.Contains(tasks.Tasks, task => task.Name == "Downloading Torch");
+            app.WriteLine("say hello");
+            app.Stop();
+            Assert.Equal(ApplicationState.Stopped, app.State);
+            Assert.Equal("Downloading Torch", app.Update().Name);
+            WaitFor(() => app.State == ApplicationState.Failed);
             Assert.False(steamCmdRan);
         }
 
