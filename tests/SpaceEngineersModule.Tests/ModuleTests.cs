@@ -133,6 +133,7 @@ namespace SpaceEngineersModule.Tests
             module.steamcmd.SteamCMDConsoleOutput += (s, e) => steamCmdRan = true;
             Assert.Equal(ActionResult.FailureReason("Application not installed"), app.Start());
             Assert.Equal(ApplicationState.Failed, app.State);
+            Assert.Contains(tasks.Tasks, task => task.Name == "Downloading Torch");
             app.WriteLine("say hello");
             app.Stop();
             Assert.Equal(ApplicationState.Stopped, app.State);
