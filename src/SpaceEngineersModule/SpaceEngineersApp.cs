@@ -330,11 +330,10 @@ namespace SpaceEngineersModule
 
             State = ApplicationState.PreStart;
 
-            string gameServer = Path.Combine(Path.Combine(module.settings.SpaceEngineers.SteamCMDPath, AppID.ToString()), ServerAppPath[module.os]);
-            if (!File.Exists(gameServer))
+            if (!File.Exists(Filename))
             {
                 State = ApplicationState.Failed;
-                module.log.Warning($"{ApplicationName} is not installed (looking for {gameServer})");
+                module.log.Warning($"{ApplicationName} is not installed (looking for {Filename})");
                 return ActionResult.FailureReason("Application not installed");
             }
 
