@@ -242,9 +242,9 @@ namespace SpaceEngineersModule
                 Arguments = extraArgs,
             };
             ApplicationProcess.EnableRaisingEvents = true;
-            ApplicationProcess.Exited += new(ApplicationProcess_Exited);
-            ApplicationProcess.OutputDataReceived += new(ApplicationProcess_OutputDataReceived);
-            ApplicationProcess.ErrorDataReceived += new(ApplicationProcess_OutputDataReceived);
+            ApplicationProcess.Exited += ApplicationProcess_Exited;
+            ApplicationProcess.OutputDataReceived += ApplicationProcess_OutputDataReceived;
+            ApplicationProcess.ErrorDataReceived += ApplicationProcess_OutputDataReceived;
         }
 
         public void SaveConfig()
