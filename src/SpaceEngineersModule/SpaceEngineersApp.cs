@@ -330,7 +330,7 @@ namespace SpaceEngineersModule
 
             State = ApplicationState.PreStart;
 
-            if (!File.Exists(Filename))
+            if (!IsGameServerInstalled())
             {
                 State = ApplicationState.Failed;
                 module.log.Warning($"{ApplicationName} is not installed (looking for {Filename})");
